@@ -21,7 +21,7 @@ namespace PelsaLio
             Console.WriteLine("position after waitForStop: " + pos[0] + "," + pos[1]);
 
             PelsaLiorary.writeCommandToMMC(axis, "MVR10");
-            PelsaLiorary.waitForStop(axis, 300);
+            Console.WriteLine("waitForStop(300) stopped in time: " + PelsaLiorary.waitForStop(axis, 300));
             pos = PelsaLiorary.positionPoll(axis);
             Console.WriteLine("position after MVR10 cut short by the e-stop: " + pos[0] + "," + pos[1]);
 

@@ -4,6 +4,7 @@ using System.Text;
 using System.IO.Ports;
 using System.Threading;
 using System.Timers;
+using System.Globalization;
 
 
 namespace PelsaLio
@@ -154,8 +155,8 @@ namespace PelsaLio
             {
                 string[] comAx = posPoll.Split(',');
 
-                pos[0] = float.Parse(comAx[0]);
-                pos[1] = float.Parse(comAx[1]);
+                pos[0] = float.Parse(comAx[0], CultureInfo.InvariantCulture);
+                pos[1] = float.Parse(comAx[1], CultureInfo.InvariantCulture);
             }
 
 
@@ -175,7 +176,7 @@ namespace PelsaLio
 
             // float.Parse throws on an empty or non-numeric reply, including the "COM Port Not
             // Open" text.
-            velocity = float.Parse(velPoll);
+            velocity = float.Parse(velPoll, CultureInfo.InvariantCulture);
 
             return velocity;
 
@@ -216,7 +217,7 @@ namespace PelsaLio
        
         public static bool waitForStop(string axis, int timeout)
         {
-            System.Timers.Timer aTimer = new System.Timers.Timer();
+            using System.Timers.Timer aTimer = new System.Timers.Timer();
 
 
             bool[] statBytes = new bool[8];
@@ -256,8 +257,8 @@ namespace PelsaLio
             }
 
             // If the bit is still clear here, the loop ended because the timer ran out, not
-            // because the bit was seen.
-            if (!statBytes[3]) { writeCommandToMMC(axis, "EST"); } //if the loop broke because timer elapsed, send an e - stop
+            // because the bit was seen, and false tells the caller so.
+            if (!statBytes[3]) { writeCommandToMMC(axis, "EST"); return false; } //if the loop broke because timer elapsed, send an e - stop
             return true;
         }
        
@@ -282,8 +283,8 @@ namespace PelsaLio
             velPoll = cleanText(velPoll);
             accPoll = cleanText(accPoll);
 
-            velocity = float.Parse(velPoll);
-            accelleration = float.Parse(accPoll);
+            velocity = float.Parse(velPoll, CultureInfo.InvariantCulture);
+            accelleration = float.Parse(accPoll, CultureInfo.InvariantCulture);
 
 
 

@@ -98,7 +98,7 @@ namespace PelsaLio
             Assert.Equal(1f, PelsaLiorary.positionPoll("1")[0]);
 
             PelsaLiorary.writeCommandToMMC("1", "MVA10");
-            Assert.True(PelsaLiorary.waitForStop("1", 100));
+            Assert.False(PelsaLiorary.waitForStop("1", 100));
             Assert.True(PelsaLiorary.statusPoll("1")[3]);
             Assert.InRange(PelsaLiorary.positionPoll("1")[0], 1.01f, 9f);
         }
