@@ -44,7 +44,7 @@ namespace PelsaLio
             // Every command is terminated with newline then carriage return, in that order.
             string start = axis + command + "\n\r";
 
-            System.Text.ASCIIEncoding encoding = new System.Text.ASCIIEncoding();
+            ASCIIEncoding encoding = new ASCIIEncoding();
             byte[] encoded = encoding.GetBytes(start);
 
 
@@ -76,7 +76,7 @@ namespace PelsaLio
                 writeCommandToMMC(axis, command + "?"); //format query and send it to MMC
                 // The reply is collected by one ReadExisting after a fixed 50 ms wait. A reply
                 // arriving later is left in the buffer and shows up in the next read.
-                System.Threading.Thread.Sleep(50);
+                Thread.Sleep(50);
 
                 string answer = serialPort1.ReadExisting();  //store result
 
@@ -190,7 +190,7 @@ namespace PelsaLio
             writeCommandToMMC(axis, "ERR?");
 
 
-            System.Threading.Thread.Sleep(50);
+            Thread.Sleep(50);
 
 
             if (serialPort1.IsOpen)
@@ -200,7 +200,7 @@ namespace PelsaLio
                 while (bytesTo1 != bytesTo2)
                 {
                     bytesTo1 = serialPort1.BytesToRead;
-                    System.Threading.Thread.Sleep(50);
+                    Thread.Sleep(50);
                     bytesTo2 = serialPort1.BytesToRead;
 
                 }
