@@ -171,7 +171,7 @@ namespace PelsaLio
             string velPoll = pollValue(axis, "VRT");
             // Anything still in the buffer after the first read is added on, because the velocity
             // reply can arrive in more than one piece.
-            velPoll += serialPort1.ReadExisting().ToString();
+            velPoll += serialPort1.ReadExisting();
             velPoll = cleanText(velPoll);
 
             // float.Parse throws on an empty or non-numeric reply, including the "COM Port Not
