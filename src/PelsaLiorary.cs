@@ -42,10 +42,10 @@ namespace PelsaLio
         {
             
             // Every command is terminated with newline then carriage return, in that order.
-            string start = axis + command + "\n\r";
+            string message = axis + command + "\n\r";
 
             ASCIIEncoding encoding = new ASCIIEncoding();
-            byte[] encoded = encoding.GetBytes(start);
+            byte[] encoded = encoding.GetBytes(message);
 
 
             if (serialPort1.IsOpen)
